@@ -1,0 +1,7 @@
+namespace FenlaTix.Setup {
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
