@@ -1,7 +1,6 @@
-namespace FenlaTix.Setup {
-    /// <summary>
-    /// App
-    /// </summary>
-    public partial class App : System.Windows.Application {
+namespace FenlaTix.Setup
+{
+    public partial class App : System.Windows.Application
+    {
     }
 }
